@@ -7,6 +7,11 @@ namespace Ixletor.Rechnung.Klient;
 public class InvoiceProvider : IInvoiceProvider
 {
   /// <summary>
+  /// Our own UID printed on every BH cover sheet.
+  /// </summary>
+  private const string UidNumber = "ATU00000000";
+
+  /// <summary>
   /// The template match is exact and case-sensitive; any other name, including an unknown one,
   /// falls back to Taxi.
   /// </summary>
@@ -34,6 +39,6 @@ public class InvoiceProvider : IInvoiceProvider
 
   public BhDeckblattDocument GetDeckblattDocument(Guid tenantId, BhDeckblattReportModel model)
   {
-    throw new NotImplementedException();
+    return new BhDeckblattDocument(model, UidNumber);
   }
 }

@@ -5,7 +5,7 @@ using FluentValidation;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.Data.SqlClient;
 using Ixletor.Rechnung.InvoiceModels;
-using Ixletor.Rechnung.Klient.Reporting;
+using Ixletor.Rechnung.Web.Data;
 using Ixletor.Rechnung.Web.Reporting;
 
 namespace Ixletor.Rechnung.Web;
@@ -24,7 +24,7 @@ internal static class RechnungEndpoints {
     rechnungen.MapPost("/pdf/einzeln", SeparatePdfs);
     rechnungen.MapPost("/pdf/bh", BhZip);
 
-    app.MapPost("/logout", Logout)
+    app.MapPost("/logout", (Delegate)Logout)
       .RequireAuthorization();
 
     // The launch pages are registered only in Development and carry no authorization requirement.

@@ -53,14 +53,14 @@ public class BhCsvCreator(IConnectionStringProvider connectionStringProvider, II
     public async Task<BhDeckblattReportModel> BuildDeckblattModel(int invoiceId, string database, CancellationToken ct = default)
     {
         logger.LogDebug("Deckblatt-Modell wird aufgebaut (InvoiceId {InvoiceId}, Database {Database})", invoiceId, database);
-        RechnungRohdaten rohdaten = await invoiceRepository.LoadAsync(new InvoiceId(invoiceId), database, ct);
+        RechnungRohdaten rohdaten = await invoiceRepository.LoadAsync([invoiceId], database, ct);
         BhCsvModel data = await LoadData(invoiceId, database, ct);
         return BhDeckblattAssembler.Build(rohdaten, data);
     }
 
     private async Task<BhCsvModel> LoadData(int invoiceId, string database, CancellationToken ct = default)
     {
-        RechnungRohdaten invoiceData = await invoiceRepository.LoadAsync(new InvoiceId(invoiceId), database, ct);
+        RechnungRohdaten invoiceData = await invoiceRepository.LoadAsync([invoiceId], database, ct);
 
         await using SqlConnection cn = new(connectionStringProvider.GetConnectionString(database));
         await cn.OpenAsync(ct);
@@ -201,20 +201,20 @@ public class BhCsvCreator(IConnectionStringProvider connectionStringProvider, II
 
                 var row = new BhCsvModel.BhCsvRow(
                     rechnungsNummer,
-                    Nummer: nummer,
-                    Tarif: tarif,
-                    Anz: anzFuerSatz,
-                    Satz: taggewSatz,
-                    Mwst: mwst,
-                    VatPercent: mwstSatz,
-                    LeistungVon: rangVon,
-                    LeistungBis: rangBis,
-                    TarifBezeichnung: tarifName,
-                    PersonenAngabenText: $"{seniorZu.Nachname} {seniorZu.Vorname}, {seniorZu.Geburtsdatum:dd.MM.yyyy}",
-                    EinrichtungId: einrichtungId,
-                    Spare1: string.Empty,
-                    AnzVon: teilVon,
-                    AnzBis: teilBis
+                    LeistungsId: nummer,
+                    Tarifcode: tarif,
+                    MengeAnzahl: anzFuerSatz,
+                    Netto: taggewSatz,
+                    Vorsteuer: mwst,
+                    Vorsteuersatz: mwstSatz,
+                    VonMonat: rangVon,
+                    BisMonat: rangBis,
+                    Leistungsbezeichnung: tarifName,
+                    Person: $"{seniorZu.Nachname} {seniorZu.Vorname}, {seniorZu.Geburtsdatum:dd.MM.yyyy}",
+                    Rechnungssteller: einrichtungId,
+                    Empty: string.Empty,
+                    LeistungVon: teilVon,
+                    LeistungBis: teilBis
                 );
 
                 data.DataRows.Add(row);

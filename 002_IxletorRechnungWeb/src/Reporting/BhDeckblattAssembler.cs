@@ -72,16 +72,16 @@ public static class BhDeckblattAssembler
     private static AddressReportModel RecipientAddress()
     {
         return new AddressReportModel(
-            Anrede: null,
-            Titel: null,
-            Vorname: null,
-            Nachname: "Beispiel Kostentraegerstelle",
-            Feld1: "",
-            Adresse: "Adresse",
-            Postleitzahl: null,
-            Ort: "PLZ, Ort",
-            Land: null,
-            LandBezeichnung: null);
+            Salutation: null,
+            Title: null,
+            FirstName: null,
+            LastName: "Beispiel Kostentraegerstelle",
+            ExtraLine: "",
+            Street: "Adresse",
+            PostalCode: null,
+            City: "PLZ, Ort",
+            Country: null,
+            CountryName: null);
     }
 
     private static string? Abrechnungszeitraum(List<BhCsvModel.BhCsvRow> rows)

@@ -19,7 +19,7 @@ public sealed partial class InvoiceAssembler
     }
 
     private static InvoiceReportModel BuildOne(
-        Rechnung rechnung,
+        Data.DbModels.Rechnung rechnung,
         RechnungRohdaten rawData,
         InvoiceType invoiceType)
     {
@@ -70,13 +70,13 @@ public sealed partial class InvoiceAssembler
             : $"{pfleger.Nachname} {pfleger.Vorname}".Trim();
 
         var infoBox = new InfoBoxReportModel(
-            Datum: rechnung.Datum,
-            RechnungsNr: rechnung.RNummer,
-            KTNummer: NullIfEmpty(kostentraegerInfo?.KTNummer),
-            KontoID: NullIfEmpty(kostentraegerInfo?.KontoID),
-            Uid: NullIfEmpty(kostentraegerInfo?.UID),
-            KontoNr: NullIfEmpty(kostentraegerInfo?.KontoNr),
-            Betreuer: NullIfEmpty(pflegerName));
+            Date: rechnung.Datum,
+            InvoiceNumber: rechnung.RNummer,
+            AccountNumber: NullIfEmpty(kostentraegerInfo?.KTNummer),
+            DebtorNumber: NullIfEmpty(kostentraegerInfo?.KontoID),
+            VatId: NullIfEmpty(kostentraegerInfo?.UID),
+            BankAccountNumber: NullIfEmpty(kostentraegerInfo?.KontoNr),
+            ProcessedBy: NullIfEmpty(pflegerName));
 
         var seniorGroups = BuildSeniorGroups(rechnung, rawData, postenDieserRechnung, effectivePosten, invoiceType);
 
@@ -96,8 +96,8 @@ public sealed partial class InvoiceAssembler
             ? null
             : new LineItemTable(
                 generellLineItems,
-                hasVatLines: generellPosten.Any(p => p.MwSt > 0),
-                netSubtotal: null);
+                ShowVatColumn: generellPosten.Any(p => p.MwSt > 0),
+                Subtotal: null);
 
         var totalNetAmount = InvoiceAmountCalculator.SumNetAmounts(effectivePosten);
         var vatLines = BuildVatLines(effectivePosten);
@@ -109,20 +109,20 @@ public sealed partial class InvoiceAssembler
         // A negative gross total turns the document into a credit note. A total of exactly zero
         // stays an invoice.
         return new InvoiceReportModel(
-            RechnungID: rechnung.RechnungID,
-            RechnungsNr: rechnung.RNummer,
-            Datum: rechnung.Datum,
-            RechnungsText: rechnung.RechnungsText,
+            InvoiceId: rechnung.RechnungID,
+            InvoiceNumber: rechnung.RNummer,
+            Date: rechnung.Datum,
+            Text: rechnung.RechnungsText,
             IsCreditNote: totalNetAmount + totalVatAmount < 0m,
-            Adresse: adresse,
+            Address: adresse,
             InfoBox: infoBox,
             SeniorGroups: seniorGroups,
-            GenerellLineItemsTable: generellLineItemsTable,
+            GeneralItems: generellLineItemsTable,
             TotalNetAmount: totalNetAmount,
-            TotalAmountBrutto: totalNetAmount + totalVatAmount,
-            MarkierungsSumme: markierungsSumme,
-            PocketMoneySumme: pocketMoneySumme,
-            EigenerlagSumme: eigenerlagSumme,
+            TotalAmount: totalNetAmount + totalVatAmount,
+            MarkedTotalAmount: markierungsSumme,
+            TotalPocketMoneyAmount: pocketMoneySumme,
+            EigenerlagTotalAmount: eigenerlagSumme,
             VatLines: vatLines);
     }
 
@@ -144,7 +144,7 @@ public sealed partial class InvoiceAssembler
     private static partial System.Text.RegularExpressions.Regex IbanShape();
 
     private static IReadOnlyList<SeniorGroupReportModel> BuildSeniorGroups(
-        Rechnung rechnung,
+        Data.DbModels.Rechnung rechnung,
         RechnungRohdaten rawData,
         IReadOnlyList<Rechnungsposten> postenDieserRechnung,
         IReadOnlyList<Rechnungsposten> effectivePosten,
@@ -195,13 +195,13 @@ public sealed partial class InvoiceAssembler
 
             return new SeniorGroupReportModel
             (
-                SeniorID: senior.SeniorID,
-                Nachname: senior.Nachname,
-                Vorname: senior.Vorname,
-                SeniorenNummer: senior.SeniorenNummer,
-                SeniorenNummer1: senior.SeniorenNummer1,
+                SeniorId: senior.SeniorID,
+                LastName: senior.Nachname,
+                FirstName: senior.Vorname,
+                SeniorNumber: senior.SeniorenNummer,
+                SeniorNumber1: senior.SeniorenNummer1,
                 VNummer1: senior.VNummer1,
-                LineItemTable: lineItemTable
+                LineItems: lineItemTable
             );
         }).ToList();
     }
@@ -219,9 +219,9 @@ public sealed partial class InvoiceAssembler
     {
         return new LineItem(
             Description: effective.Bezeichnung,
-            Description2: NullIfEmpty(effective.Bezeichnung2),
+            SecondaryDescription: NullIfEmpty(effective.Bezeichnung2),
             Quantity: effective.Anz,
-            TariffAmount: effective.NettoBetrag,
+            UnitPrice: effective.NettoBetrag,
             VatRate: effective.MwSt,
             Amount: InvoiceAmountCalculator.RoundAmount(InvoiceAmountCalculator.NetAmount(effective)),
             VatAmount: InvoiceAmountCalculator.LineVatAmount(effective),
@@ -233,9 +233,9 @@ public sealed partial class InvoiceAssembler
     {
         return new LineItem(
             Description: effective.Bezeichnung,
-            Description2: NullIfEmpty(effective.Bezeichnung2),
+            SecondaryDescription: NullIfEmpty(effective.Bezeichnung2),
             Quantity: effective.Anz,
-            TariffAmount: effective.NettoBetrag,
+            UnitPrice: effective.NettoBetrag,
             VatRate: effective.MwSt,
             Amount: InvoiceAmountCalculator.RoundAmount(InvoiceAmountCalculator.LineAmount(effective)),
             VatAmount: InvoiceAmountCalculator.LineVatAmount(effective),

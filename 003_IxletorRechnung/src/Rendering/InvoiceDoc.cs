@@ -20,6 +20,11 @@ public abstract class InvoiceDoc : IDocument
 	private InvoiceReportModel invoice;
 	protected InvoiceReportModel Invoice => invoice;
 
+	protected InvoiceDoc(InvoiceReportModel invoice)
+	{
+		this.invoice = invoice;
+	}
+
 	// ---------- QuestPDF plumbing ----------
 
 	public static DocumentMetadata MetadataFor(string title) => new()

@@ -23,7 +23,7 @@ public static class BhDeckblattContentComponent
         {
             column.Item().Row(row =>
             {
-                row.RelativeItem().Element(c => AddressBlockComponent.Compose(c, model.Address, showSender: true));
+                row.RelativeItem().Element(c => AddressBlockComponent.Compose(c, model.Address, lastNameFirst: false));
                 row.AutoItem().PaddingTop(0.5f, Unit.Centimetre).Column(kontakt =>
                 {
                     kontakt.Item().AlignRight().Text("Kontakt f. Rückfragen:");

@@ -7,7 +7,6 @@ using Ixletor.Rechnung.Reporting;
 using ZXing;
 using ZXing.QrCode;
 using ZXing.QrCode.Internal;
-using ZXing.Rendering.SvgRenderer;
 
 namespace Ixletor.Rechnung.Rendering.Components;
 

@@ -1,11 +1,11 @@
 namespace Ixletor.Rechnung.Rendering.Formatting;
 
-public class VNumberFormater
+public static class VNumberFormater
 {
     /// <summary>
     /// Returns null for null or empty input.
     /// </summary>
-    public static string FormatVNummer(string vnr)
+    public static string FormatVNummer(this string vnr)
     {
         if (string.IsNullOrEmpty(vnr))
             return null;

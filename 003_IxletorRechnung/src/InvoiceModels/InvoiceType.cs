@@ -1,0 +1,12 @@
+namespace Ixletor.Rechnung.InvoiceModels;
+
+public enum InvoiceType
+{
+    Rechnung,
+    Nachrechnung,
+    Taxi,
+    BHGrpPsy,
+    PflegeBeihilfe,
+    Selbstzahler,
+    Bewohner,
+}
