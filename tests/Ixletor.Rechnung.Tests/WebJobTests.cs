@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
+using Dapper;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Ixletor.Rechnung.Tests;
@@ -13,6 +14,7 @@ public class WebJobTests(WebApp app) : IClassFixture<WebApp>
     [Fact]
     public async Task Launch_lists_databases_and_signs_in_the_dev_host_with_invoice_588()
     {
+        await app.SelectInvoicesAsync(1234, 589, 590);
         var client = Anonymous();
         Assert.Contains("<a href=\"./launch/run?db=td45\">td45</a>", await client.GetStringAsync("/launch"));
 
@@ -24,7 +26,7 @@ public class WebJobTests(WebApp app) : IClassFixture<WebApp>
         Assert.Equal("http://localhost/InvoiceView", login.Headers.Location!.ToString());
         var page = await client.GetStringAsync("/InvoiceView");
         Assert.Contains("href=\"rechnungen/588/pdf\"", page);
-        Assert.DoesNotContain("R-2026-0589", page);
+        Assert.Single(Regex.Matches(page, "href=\"rechnungen/\\d+/pdf\""));
     }
 
     [Fact]
@@ -86,6 +88,15 @@ public class WebJobTests(WebApp app) : IClassFixture<WebApp>
         await app.SelectInvoicesAsync(7002, Enumerable.Range(1, 501).ToArray());
         var tooMany = await (await app.SignedInAsync(7002)).PostAsync("/rechnungen/pdf/einzeln", null);
         Assert.Equal((HttpStatusCode.BadRequest, "Zu viele Rechnungen ausgewählt."), (tooMany.StatusCode, await tooMany.Content.ReadFromJsonAsync<string>()));
+
+        // A bare token signs in on the single database; a patient's token carries no host.
+        var patientToken = Guid.NewGuid();
+        await using (var connection = app.Connection())
+            await connection.ExecuteAsync("INSERT INTO tblPflegerToken(Token, PflegerID, SeniorID, UseCase) VALUES (@Token, 1, 10, 201)", new { Token = patientToken });
+        var patient = Anonymous();
+        await patient.GetAsync($"/login?token={patientToken}&template=tdRechnungBH");
+        var noHost = await patient.GetAsync("/rechnungen/pdf");
+        Assert.Equal((HttpStatusCode.BadRequest, "Nutzer nicht richtig angemeldet!"), (noHost.StatusCode, await noHost.Content.ReadFromJsonAsync<string>()));
 
         var noTemplate = await (await app.SignedInAsync(1234, template: "%20")).PostAsync("/rechnungen/pdf", null);
         Assert.Equal((HttpStatusCode.BadRequest, "Keine Template ausgewählt!"), (noTemplate.StatusCode, await noTemplate.Content.ReadFromJsonAsync<string>()));
