@@ -112,6 +112,10 @@ public class WebJobTests(WebApp app) : IClassFixture<WebApp>
         Assert.Equal(["ReNr_R-2026-0588_AmtderLandesregierung_.pdf", "ReNr_R-2026-0589_Mustermann_Erika.pdf", "ReNr_R-2026-0590_AmtderLandesregierung_.pdf"],
             zip.Entries.Select(e => e.FullName));
         Assert.Contains("R-2026-0589", Pdf.Text(Pdf.Read(zip.Entries[1])));
+
+        // Names that meet, in any case, get a counter.
+        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        Assert.Equal(["R-7.pdf", "r-7-2.pdf", "R-7-3.pdf"], new[] { "R-7", "r-7", "R-7" }.Select(name => Web.RechnungEndpoints.UniqueEntryName(used, name)));
     }
 
     [Fact]
