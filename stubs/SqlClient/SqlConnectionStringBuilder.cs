@@ -13,43 +13,28 @@ public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
     public SqlConnectionStringBuilder(string? connectionString)
     {
         ConnectionString = connectionString ?? "";
-        // Keys under their canonical names, as SQL Server's builder writes them back.
-        (DataSource, InitialCatalog, UserID, Password) = (DataSource, InitialCatalog, UserID, Password);
     }
 
-    // Each key with its synonyms; the first is the canonical name.
-    private static readonly string[] DataSourceKeys = ["Data Source", "Server", "Address", "Addr", "Network Address"],
-        CatalogKeys = ["Initial Catalog", "Database"], UserKeys = ["User ID", "UID", "User"], PasswordKeys = ["Password", "PWD"];
+    public string DataSource { get => Get("Data Source"); set => Set("Data Source", value); }
+    public string InitialCatalog { get => Get("Initial Catalog"); set => Set("Initial Catalog", value); }
+    public string UserID { get => Get("User ID"); set => Set("User ID", value); }
+    public string Password { get => Get("Password"); set => Set("Password", value); }
 
-    public string DataSource { get => Get(DataSourceKeys); set => Set(value, DataSourceKeys); }
-    public string InitialCatalog { get => Get(CatalogKeys); set => Set(value, CatalogKeys); }
-    public string UserID { get => Get(UserKeys); set => Set(value, UserKeys); }
-    public string Password { get => Get(PasswordKeys); set => Set(value, PasswordKeys); }
+    private string Get(string key) => TryGetValue(key, out object? value) ? value?.ToString() ?? "" : "";
 
-    private string Get(string[] keys)
+    // An empty value leaves the key out.
+    private void Set(string key, string value)
     {
-        foreach (string key in keys)
-            if (TryGetValue(key, out object? value)) return value?.ToString() ?? "";
-        return "";
-    }
-
-    // Synonyms are removed so the value is not given twice; an empty value leaves the key out.
-    private void Set(string value, string[] keys)
-    {
-        foreach (string key in keys) Remove(key);
-        if (!string.IsNullOrEmpty(value)) this[keys[0]] = value;
+        Remove(key);
+        if (!string.IsNullOrEmpty(value)) this[key] = value;
     }
 
     /// <summary>The same server, database and login as an Npgsql connection string.</summary>
     internal string ToNpgsql()
     {
         string host = DataSource.Trim(), port = "";
-        if (host.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase)) host = host[4..];
         int comma = host.LastIndexOf(',');
         if (comma >= 0) (host, port) = (host[..comma].Trim(), host[(comma + 1)..].Trim());
-        int backslash = host.IndexOf('\\');
-        if (backslash >= 0) host = host[..backslash]; // a named instance has no meaning here
-        if (host is "" or "." or "(local)") host = "localhost";
         var npgsql = new NpgsqlConnectionStringBuilder { Host = host };
         if (port != "") npgsql.Port = int.Parse(port);
         if (InitialCatalog != "") npgsql.Database = InitialCatalog;

@@ -55,19 +55,7 @@ public sealed class SqlParameter : DbParameter
     private static (NpgsqlDbType? Pg, Type? Clr) Map(SqlDbType type) => type switch
     {
         SqlDbType.Int => (NpgsqlDbType.Integer, typeof(int)),
-        SqlDbType.BigInt => (NpgsqlDbType.Bigint, typeof(long)),
-        SqlDbType.SmallInt => (NpgsqlDbType.Smallint, typeof(short)),
-        SqlDbType.TinyInt => (NpgsqlDbType.Smallint, typeof(byte)),
-        SqlDbType.Bit => (NpgsqlDbType.Boolean, typeof(bool)),
         SqlDbType.UniqueIdentifier => (NpgsqlDbType.Uuid, typeof(Guid)),
-        SqlDbType.Decimal or SqlDbType.Money or SqlDbType.SmallMoney => (NpgsqlDbType.Numeric, typeof(decimal)),
-        SqlDbType.Float => (NpgsqlDbType.Double, typeof(double)),
-        SqlDbType.Real => (NpgsqlDbType.Real, typeof(float)),
-        SqlDbType.DateTime or SqlDbType.DateTime2 or SqlDbType.SmallDateTime => (NpgsqlDbType.Timestamp, typeof(DateTime)),
-        SqlDbType.Date => (NpgsqlDbType.Date, typeof(DateTime)),
-        SqlDbType.Char or SqlDbType.NChar or SqlDbType.VarChar or SqlDbType.NVarChar
-            or SqlDbType.Text or SqlDbType.NText => (NpgsqlDbType.Text, typeof(string)),
-        SqlDbType.Binary or SqlDbType.VarBinary or SqlDbType.Image => (NpgsqlDbType.Bytea, typeof(byte[])),
         _ => (null, null),
     };
 }

@@ -7,7 +7,7 @@ using Npgsql;
 namespace Microsoft.Data.SqlClient;
 
 /// <summary>
-/// Rewrites a T-SQL batch for PostgreSQL: batch variables (DECLARE @v type = expr; SET @v = expr;
+/// Rewrites a T-SQL batch for PostgreSQL: batch variables (DECLARE @v type = expr;
 /// IF cond SET @v = expr;) are evaluated here, in order, through PostgreSQL and bound as parameters
 /// for the rest of the batch; CONVERT(type, expr) becomes CAST(expr AS type) and CHAR(0) becomes ''.
 /// Statements that set variables are assumed not to depend on earlier statements' side effects.
@@ -35,11 +35,11 @@ internal static partial class TSqlBridge
                 string? expr = m.Groups["eq"].Success ? statement[m.Length..] : null;
                 await AssignAsync(connection, parameters, name, type, null, expr, ct);
             }
-            else if ((m = IfSet().Match(code)).Success || (m = Set().Match(code)).Success)
+            else if ((m = IfSet().Match(code)).Success)
             {
                 string name = m.Groups["name"].Value;
                 Group c = m.Groups["cond"];
-                string? cond = c.Success ? statement.Substring(c.Index, c.Length) : null;
+                string cond = statement.Substring(c.Index, c.Length);
                 await AssignAsync(connection, parameters, name, types.GetValueOrDefault(name, "text"), cond, statement[m.Length..], ct);
             }
             else
@@ -85,27 +85,11 @@ internal static partial class TSqlBridge
         }
     }
 
-    /// <summary>A T-SQL type name as PostgreSQL spells it.</summary>
+    /// <summary>A T-SQL type name as PostgreSQL spells it: money is numeric(19,4).</summary>
     public static string PgType(string tsqlType)
     {
         string t = Regex.Replace(tsqlType.Trim().ToLowerInvariant(), @"\s+", "");
-        Match m = Regex.Match(t, @"^(\w+)(\(.*\))?$");
-        string name = m.Groups[1].Value, args = m.Groups[2].Value;
-        return name switch
-        {
-            "money" or "smallmoney" => "numeric(19,4)",
-            "int" => "integer",
-            "tinyint" => "smallint",
-            "bit" => "boolean",
-            "float" => "double precision",
-            "datetime" or "datetime2" or "smalldatetime" => "timestamp",
-            "uniqueidentifier" => "uuid",
-            "nvarchar" or "varchar" or "nchar" or "char" when args == "(max)" => "text",
-            "nvarchar" => "varchar" + args,
-            "nchar" => "char" + args,
-            "ntext" => "text",
-            _ => t,
-        };
+        return t == "money" ? "numeric(19,4)" : t;
     }
 
     // Same-length copy with the contents of string literals and comments blanked, so that pattern
@@ -154,9 +138,6 @@ internal static partial class TSqlBridge
 
     [GeneratedRegex(@"^\s*IF\s+(?<cond>.+?)\s+SET\s+@(?<name>\w+)\s*=", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex IfSet();
-
-    [GeneratedRegex(@"^\s*SET\s+@(?<name>\w+)\s*=", RegexOptions.IgnoreCase)]
-    private static partial Regex Set();
 
     [GeneratedRegex(@"\bCONVERT\s*\(\s*(\w+(?:\s*\([\s\w,]*\))?)\s*,", RegexOptions.IgnoreCase)]
     private static partial Regex Convert();
