@@ -22,17 +22,22 @@ internal static class Pdf
     }
 
     /// <summary>
-    /// Reads the QR code back from the filled squares of the last page, or null when there are none.
+    /// Reads the QR code back from the filled rectangles of the last page whose sides are whole
+    /// modules (the smallest filled square; table rules are thinner and not square), or null when
+    /// there are none.
     /// </summary>
     public static string? QrText(byte[] pdf)
     {
         using var document = PdfDocument.Open(pdf);
-        var squares = document.GetPages().Last().Paths
-            .Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle()!.Value).ToList();
-        if (squares.Count == 0)
+        var filled = document.GetPages().Last().Paths
+            .Where(p => p.IsFilled && p.Count == 1).Select(p => p.GetBoundingRectangle()!.Value).ToList();
+        var modules = filled.Where(r => Math.Abs(r.Width - r.Height) < 0.01).Select(r => r.Width).ToList();
+        if (modules.Count == 0)
             return null;
 
-        double module = squares.Min(r => Math.Min(r.Width, r.Height));
+        double module = modules.Min();
+        bool Whole(double side) => Math.Abs(side / module - Math.Round(side / module)) < 0.01;
+        var squares = filled.Where(r => Whole(r.Width) && Whole(r.Height)).ToList();
         double left = squares.Min(r => r.Left), top = squares.Max(r => r.Top);
         var matrix = new BitMatrix((int)Math.Round((squares.Max(r => r.Right) - left) / module));
         foreach (var square in squares)
