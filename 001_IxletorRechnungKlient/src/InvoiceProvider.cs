@@ -7,11 +7,6 @@ namespace Ixletor.Rechnung.Klient;
 public class InvoiceProvider : IInvoiceProvider
 {
   /// <summary>
-  /// Our own UID printed on every BH cover sheet.
-  /// </summary>
-  private const string UidNumber = "ATU00000000";
-
-  /// <summary>
   /// The template match is exact and case-sensitive; any other name, including an unknown one,
   /// falls back to Taxi.
   /// </summary>
@@ -39,6 +34,6 @@ public class InvoiceProvider : IInvoiceProvider
 
   public BhDeckblattDocument GetDeckblattDocument(Guid tenantId, BhDeckblattReportModel model)
   {
-    return new BhDeckblattDocument(model, UidNumber);
+    return new BhDeckblattDocument(model, string.Empty);
   }
 }

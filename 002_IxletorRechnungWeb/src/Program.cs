@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Serilog;
 using Ixletor.Rechnung.Klient;
+using Ixletor.Rechnung.Klient.Reporting;
 using Ixletor.Rechnung.Provider;
 using Ixletor.Rechnung.Rendering;
 using Ixletor.Rechnung.Web;

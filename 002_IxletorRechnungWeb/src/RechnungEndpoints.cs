@@ -5,7 +5,7 @@ using FluentValidation;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.Data.SqlClient;
 using Ixletor.Rechnung.InvoiceModels;
-using Ixletor.Rechnung.Web.Data;
+using Ixletor.Rechnung.Klient.Reporting;
 using Ixletor.Rechnung.Web.Reporting;
 
 namespace Ixletor.Rechnung.Web;

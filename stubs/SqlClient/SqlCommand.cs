@@ -15,9 +15,7 @@ public sealed class SqlCommand : DbCommand
 
     public SqlCommand() { }
 
-    public SqlCommand(string? cmdText) => CommandText = cmdText;
-
-    public SqlCommand(string? cmdText, SqlConnection? connection) : this(cmdText) => Connection = connection;
+    public SqlCommand(string? cmdText, SqlConnection? connection) => (CommandText, Connection) = (cmdText, connection);
 
     [AllowNull] public override string CommandText { get => commandText; set => commandText = value ?? ""; }
     public override int CommandTimeout { get; set; } = 30;

@@ -11,8 +11,6 @@ public sealed class SqlConnection : DbConnection
 {
     private string connectionString = "";
 
-    public SqlConnection() { }
-
     public SqlConnection(string? connectionString) => ConnectionString = connectionString;
 
     internal NpgsqlConnection? Inner { get; private set; }

@@ -8,17 +8,15 @@ namespace Microsoft.Data.SqlClient;
 /// <summary>SQL Server connection string: Data Source ("host" or "host,port"), Initial Catalog, User ID, Password.</summary>
 public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
 {
-    public SqlConnectionStringBuilder() { }
-
     public SqlConnectionStringBuilder(string? connectionString)
     {
         ConnectionString = connectionString ?? "";
     }
 
-    public string DataSource { get => Get("Data Source"); set => Set("Data Source", value); }
+    public string DataSource => Get("Data Source");
     public string InitialCatalog { get => Get("Initial Catalog"); set => Set("Initial Catalog", value); }
-    public string UserID { get => Get("User ID"); set => Set("User ID", value); }
-    public string Password { get => Get("Password"); set => Set("Password", value); }
+    public string UserID => Get("User ID");
+    public string Password => Get("Password");
 
     private string Get(string key) => TryGetValue(key, out object? value) ? value?.ToString() ?? "" : "";
 

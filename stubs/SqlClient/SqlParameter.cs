@@ -21,8 +21,6 @@ public sealed class SqlParameter : DbParameter
 
     public SqlParameter(string parameterName, SqlDbType dbType) => (ParameterName, SqlDbType) = (parameterName, dbType);
 
-    public SqlParameter(string parameterName, object? value) => (ParameterName, Value) = (parameterName, value);
-
     public SqlDbType SqlDbType { get => sqlDbType ?? SqlDbType.NVarChar; set => (sqlDbType, dbType) = (value, null); }
     public override DbType DbType { get => dbType ?? DbType.String; set => (dbType, sqlDbType) = (value, null); }
     public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
@@ -42,8 +40,7 @@ public sealed class SqlParameter : DbParameter
     {
         var p = new NpgsqlParameter { ParameterName = Name, Value = value ?? DBNull.Value };
         if (sqlDbType is { } s && Map(s).Pg is { } pg) p.NpgsqlDbType = pg;
-        // SQL Server's datetime has no time zone: timestamp, not timestamptz.
-        else if (dbType is { } d) p.DbType = d == DbType.DateTime ? DbType.DateTime2 : d;
+        else if (dbType is { } d) p.DbType = d;
         return p;
     }
 
@@ -72,8 +69,7 @@ public sealed class SqlParameterCollection : DbParameterCollection
         return value;
     }
 
-    public new SqlParameter this[int index] { get => items[index]; set => items[index] = value; }
-    public new SqlParameter this[string parameterName] { get => items[Find(parameterName)]; set => items[Find(parameterName)] = value; }
+    public new SqlParameter this[string parameterName] => items[Find(parameterName)];
 
     public override int Count => items.Count;
     public override object SyncRoot => items;

@@ -32,8 +32,7 @@ internal static partial class TSqlBridge
             {
                 string name = m.Groups["name"].Value, type = PgType(m.Groups["type"].Value);
                 types[name] = type;
-                string? expr = m.Groups["eq"].Success ? statement[m.Length..] : null;
-                await AssignAsync(connection, parameters, name, type, null, expr, ct);
+                await AssignAsync(connection, parameters, name, type, null, statement[m.Length..], ct);
             }
             else if ((m = IfSet().Match(code)).Success)
             {
@@ -52,9 +51,9 @@ internal static partial class TSqlBridge
 
     // Evaluates the new value of @name through PostgreSQL with the current parameters and binds it.
     private static async Task AssignAsync(NpgsqlConnection connection, List<NpgsqlParameter> parameters, string name, string type,
-        string? cond, string? expr, CancellationToken ct)
+        string? cond, string expr, CancellationToken ct)
     {
-        string value = expr is null ? "NULL" : $"({Translate(expr)})";
+        string value = $"({Translate(expr)})";
         if (cond is not null)
             value = $"CASE WHEN {Translate(cond)} THEN {value} ELSE @{name} END";
         await using var cmd = new NpgsqlCommand($"SELECT CAST({value} AS {type})", connection);
@@ -111,13 +110,6 @@ internal static partial class TSqlBridge
             {
                 while (i < m.Length && m[i] != '\n') m[i++] = ' ';
             }
-            else if (m[i] == '/' && i + 1 < m.Length && m[i + 1] == '*')
-            {
-                int end = sql.IndexOf("*/", i + 2, StringComparison.Ordinal);
-                end = end < 0 ? m.Length : end + 2;
-                for (; i < end; i++) m[i] = ' ';
-                i--;
-            }
         }
         return new string(m);
     }
@@ -133,7 +125,7 @@ internal static partial class TSqlBridge
         throw new InvalidOperationException("Unbalanced parentheses in: " + masked[open..]);
     }
 
-    [GeneratedRegex(@"^\s*DECLARE\s+@(?<name>\w+)\s+(?<type>.+?)\s*(?:(?<eq>=)|$)", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+    [GeneratedRegex(@"^\s*DECLARE\s+@(?<name>\w+)\s+(?<type>.+?)\s*=", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex Declare();
 
     [GeneratedRegex(@"^\s*IF\s+(?<cond>.+?)\s+SET\s+@(?<name>\w+)\s*=", RegexOptions.IgnoreCase | RegexOptions.Singleline)]

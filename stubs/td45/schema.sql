@@ -124,8 +124,7 @@ CREATE TABLE tblSeniorBHLeistungIDs (
 -- Invoice ids per host task (the host program's selection).
 CREATE TABLE htblRechnungID (
     RechnungID integer NOT NULL,
-    TaskID integer NOT NULL,
-    PRIMARY KEY (TaskID, RechnungID)
+    TaskID integer NOT NULL
 );
 
 -- Login tokens handed from the host program to the web app.

@@ -64,14 +64,15 @@ public class BhCsvTests(WebApp app) : IClassFixture<WebApp>
         Assert.Equal("Für Ortner Franz, 30.06.1950 ist keine BH-Leistungs-ID hinterlegt!", Assert.Single(invalid.Errors).ErrorMessage);
 
         await using var connection = app.Connection();
-        await connection.ExecuteAsync("UPDATE tblEinstellungGlobal SET Wert = '' WHERE Name = 'EinrichtungBHLeistungID'");
+        const string SetBhId = "UPDATE tblEinstellungGlobal SET Wert = @Wert WHERE Name = @Name";
+        await connection.ExecuteAsync(SetBhId, new { Wert = "", Name = "EinrichtungBHLeistungID" });
         try
         {
             Assert.Equal("Keine Einrichtung BH Leistung ID gefunden!", await Fault(588));
         }
         finally
         {
-            await connection.ExecuteAsync("UPDATE tblEinstellungGlobal SET Wert = '4711' WHERE Name = 'EinrichtungBHLeistungID'");
+            await connection.ExecuteAsync(SetBhId, new { Wert = "4711", Name = "EinrichtungBHLeistungID" });
         }
     }
 
@@ -90,7 +91,7 @@ public class BhCsvTests(WebApp app) : IClassFixture<WebApp>
         var text = Pdf.Text(pdf.ToArray());
         foreach (var part in new[]
         {
-            "Amt der Landesregierung", "Name: Huber Anna", "Ihre UID-Nr.: ATU12345678", "Unsere UID-Nr.: ATU00000000",
+            "Amt der Landesregierung", "Name: Huber Anna", "Ihre UID-Nr.: ATU12345678", "Unsere UID-Nr.: ATU…..",
             "Rechnungsnummer: R-2026-0588", "Abrechnungszeitraum: 01.11.2026 - 30.11.2026", "Tarif 1 45 66,41 Tage EUR 2.988,46",
             "Gesamtbetrag Netto 6.228,46", "zuzügl. 10% USt. 443,54", "Rechnungsbetrag Brutto 6.672,00",
             "abzgl. Eigenerläge - 500,00", "abzgl. Akonto/Taschengeld - 50,00", "Zu zahlender Betrag 6.122,00",

@@ -92,7 +92,8 @@ public class WebJobTests(WebApp app) : IClassFixture<WebApp>
         // A bare token signs in on the single database; a patient's token carries no host.
         var patientToken = Guid.NewGuid();
         await using (var connection = app.Connection())
-            await connection.ExecuteAsync("INSERT INTO tblPflegerToken(Token, PflegerID, SeniorID, UseCase) VALUES (@Token, 1, 10, 201)", new { Token = patientToken });
+            await connection.ExecuteAsync("INSERT INTO tblPflegerToken(Token, PflegerID, SeniorID, UseCase) VALUES (@Token, @PflegerId, @SeniorId, @UseCase)",
+                new { Token = patientToken, PflegerId = 1, SeniorId = 10, UseCase = 201 });
         var patient = Anonymous();
         await patient.GetAsync($"/login?token={patientToken}&template=tdRechnungBH");
         var noHost = await patient.GetAsync("/rechnungen/pdf");

@@ -3,7 +3,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Ixletor.Rechnung.Web.Services;
 
-namespace Ixletor.Rechnung.Web.Data;
+namespace Ixletor.Rechnung.Klient.Reporting;
 
 /// <summary>
 /// Reads the invoice ids that the administration program stored for a host in htblRechnungID
