@@ -34,8 +34,8 @@ public static class BhDeckblattAssembler
             })
             .ToList();
 
-        // Max throws on an empty CSV row list, although Abrechnungszeitraum tolerates zero rows.
-        var highestVatP = csv.DataRows.Max(x => x.Vorsteuersatz);
+        // An empty CSV row list gives 0, as Abrechnungszeitraum tolerates zero rows too.
+        var highestVatP = csv.DataRows.Select(x => x.Vorsteuersatz).DefaultIfEmpty().Max();
         var vstRounded = lines.Sum(z => z.Summe);
         var vatAmt = InvoiceAmountCalculator.VatAmountsByNetRateGroup(backedOutMarked).Sum(v => v.Amount);
         // Eigenerlag and Taschengeld are added untaxed, as rounded net sums only.
