@@ -1,5 +1,6 @@
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
+using Ixletor.Rechnung.InvoiceModels;
 using Ixletor.Rechnung.Rendering.Formatting;
 
 namespace Ixletor.Rechnung.Rendering.Components;
@@ -14,14 +15,14 @@ public static class TotalsBlockComponent
     /// Gross layout with 3 columns: label, rate, amount. Amounts sit in the last two columns,
     /// merged.
     /// </summary>
-    public static void ComposeBrutto(IContainer container, Ixletor.Rechnung.InvoiceModels.InvoiceReportModel invoice, InvoiceDoc.TotalsStyles totalsStyles)
+    public static void ComposeBrutto(IContainer container, InvoiceReportModel invoice, InvoiceDoc.TotalsStyles totalsStyles)
     {
         // ShowEntire keeps the totals block together on one page instead of splitting it across a
         // page break.
         container
             .ShowEntire()
             .PaddingTop(0.5f, Unit.Centimetre)
-            .Element(totalsStyles.TopLineStyle, "totalsStyles.TopLineStyle")
+            .Element(totalsStyles.TopLineStyle)
             .Column(column =>
         {
             column.Item().Table(table =>
@@ -41,13 +42,13 @@ public static class TotalsBlockComponent
                     : "Rechnungsbetrag";
 
                 table.Cell()
-                    .Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd")
+                    .Element(totalsStyles.CellStyleEnd)
                     .Text(totalLabel)
                     .StyleFromFunc(totalsStyles.TotalLabelStyle);
 
                 // Spans rate and amount columns so that label plus span fill all 3 columns.
                 table.Cell().ColumnSpan(2)
-                    .Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd")
+                    .Element(totalsStyles.CellStyleEnd)
                     .Text(totalsStyles.AmountFormatFunc(invoice.TotalAmount))
                     .StyleFromFunc(totalsStyles.TotalLabelStyle)
                     .AlignRight();
@@ -56,18 +57,18 @@ public static class TotalsBlockComponent
                 foreach (var vat in invoice.VatLines)
                 {
                     table.Cell()
-                        .Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                        .Element(totalsStyles.CellStyle)
                         .Text("verrechnete " + totalsStyles.MwstStr)
                         .StyleFromFunc(totalsStyles.LineLabelStyle)
                         .AlignRight();
 
                     table.Cell()
-                        .Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                        .Element(totalsStyles.CellStyle)
                         .Text(EuroFormat.Percent(vat.Rate))
                         .AlignRight();
 
                     table.Cell()
-                        .Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                        .Element(totalsStyles.CellStyle)
                         .Text(totalsStyles.AmountFormatFunc(vat.Amount))
                         .AlignRight();
                 }
@@ -75,7 +76,7 @@ public static class TotalsBlockComponent
                 // Empty closing row across all 3 columns. It draws only the end style under the
                 // total.
                 table.Cell().ColumnSpan(3)
-                    .Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd");
+                    .Element(totalsStyles.CellStyleEnd);
             });
         });
     }
@@ -84,12 +85,12 @@ public static class TotalsBlockComponent
     /// Care-facility layout with 4 columns. The narrow 0.2 cm last column is filled with an empty
     /// cell in every row, so each row is label + span 2 + filler = 4.
     /// </summary>
-    public static void ComposeBh(IContainer container, Ixletor.Rechnung.InvoiceModels.InvoiceReportModel invoice, InvoiceDoc.TotalsStyles totalsStyles)
+    public static void ComposeBh(IContainer container, InvoiceReportModel invoice, InvoiceDoc.TotalsStyles totalsStyles)
     {
         container
             .ShowEntire()
             .PaddingTop(0.5f, Unit.Centimetre)
-            .Element(totalsStyles.TopLineStyle, "totalsStyles.TopLineStyle")
+            .Element(totalsStyles.TopLineStyle)
             .Column(column =>
         {
             column.Item().Table(table =>
@@ -102,10 +103,10 @@ public static class TotalsBlockComponent
                     cols.ConstantColumn(0.2f, Unit.Centimetre);
                 });
 
-                table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                table.Cell().Element(totalsStyles.CellStyle)
                     .Text("Summe der mit * markierten Leistungen")
                     .StyleFromFunc(totalsStyles.LineLabelStyle);
-                table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle)
                     .Text(totalsStyles.AmountFormatFunc(invoice.MarkedTotalAmount))
                     .AlignRight();
                 // Filler for the fourth column. Dropping it shifts every following row by one
@@ -119,7 +120,7 @@ public static class TotalsBlockComponent
                     // also producing a VAT row.
                     if (vat.Rate == Constants.BhSurchargeAmount)
                     {
-                        table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle").Column(col =>
+                        table.Cell().Element(totalsStyles.CellStyle).Column(col =>
                         {
                             col.Item()
                                 .Text("Summe " + EuroFormat.Percent(vat.Rate) + " Ausgleich")
@@ -128,19 +129,19 @@ public static class TotalsBlockComponent
                                 .Text("(Umsatzsteuerfreie Umsätze gem. § 6 Abs. 1 Z 18 UstG iVm § 3 Abs. 2 GSBG)")
                                 .StyleFromFunc(totalsStyles.LineLabelStyle);
                         });
-                        table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                        table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle)
                             .Text(totalsStyles.AmountFormatFunc(vat.Amount)).AlignRight();
                         // Filler keeps the surcharge row at 4 cells, like the VAT rows below.
                         table.Cell();
                         continue;
                     }
 
-                    table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                    table.Cell().Element(totalsStyles.CellStyle)
                         .Text("zuzüglich " + totalsStyles.MwstStr)
                         .StyleFromFunc(totalsStyles.LineLabelStyle);
-                    table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                    table.Cell().Element(totalsStyles.CellStyle)
                         .Text(EuroFormat.Percent(vat.Rate)).AlignRight();
-                    table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                    table.Cell().Element(totalsStyles.CellStyle)
                         .Text(totalsStyles.AmountFormatFunc(vat.Amount)).AlignRight();
                     table.Cell();
                 }
@@ -150,18 +151,18 @@ public static class TotalsBlockComponent
                 // other row here is always shown, even at zero.
                 if (Math.Abs(pocketMoneySummaryAmount) > 0.0m)
                 {
-                    table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                    table.Cell().Element(totalsStyles.CellStyle)
                         .Text("Summe Taschengelder")
                         .StyleFromFunc(totalsStyles.LineLabelStyle);
-                    table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                    table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle)
                         .Text(totalsStyles.AmountFormatFunc(pocketMoneySummaryAmount)).AlignRight();
                     table.Cell();
                 }
 
-                table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                table.Cell().Element(totalsStyles.CellStyle)
                     .Text("Summe der einbehaltenen Eigenerlage")
                     .StyleFromFunc(totalsStyles.LineLabelStyle);
-                table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyle)
                     .Text(totalsStyles.AmountFormatFunc(invoice.EigenerlagTotalAmount)).AlignRight();
                 table.Cell();
 
@@ -170,16 +171,16 @@ public static class TotalsBlockComponent
                 string totalLabel = invoice.IsCreditNote
                     ? "Rechnungsbetrag (entspricht einer Gutschrift von: " + totalsStyles.AmountFormatFunc(-invoice.TotalAmount) + ")"
                     : "Rechnungsbetrag";
-                table.Cell().Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd")
+                table.Cell().Element(totalsStyles.CellStyleEnd)
                     .Text(totalLabel).StyleFromFunc(totalsStyles.TotalLabelStyle);
-                table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd")
+                table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyleEnd)
                     .Text(totalsStyles.AmountFormatFunc(invoice.TotalAmount)).StyleFromFunc(totalsStyles.TotalLabelStyle)
                     .AlignRight();
                 // Fourth cell of the total row. It takes the end style so the line under the total
                 // reaches across the full width.
-                table.Cell().Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd");
+                table.Cell().Element(totalsStyles.CellStyleEnd);
                 // Empty closing row spanning all 4 columns.
-                table.Cell().ColumnSpan(4).Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd");
+                table.Cell().ColumnSpan(4).Element(totalsStyles.CellStyleEnd);
             });
         });
     }
@@ -188,12 +189,12 @@ public static class TotalsBlockComponent
     /// Net layout. The relative first column stays empty, which pushes labels, rates and amounts to
     /// the right edge.
     /// </summary>
-    public static void ComposeNetto(IContainer container, Ixletor.Rechnung.InvoiceModels.InvoiceReportModel invoice, InvoiceDoc.TotalsStyles totalsStyles)
+    public static void ComposeNetto(IContainer container, InvoiceReportModel invoice, InvoiceDoc.TotalsStyles totalsStyles)
     {
         container
             .ShowEntire()
             .PaddingTop(0.5f, Unit.Centimetre)
-            .Element(totalsStyles.TopLineStyle, "totalsStyles.TopLineStyle")
+            .Element(totalsStyles.TopLineStyle)
             .Column(column =>
         {
                 column.Item().Table(table =>
@@ -207,39 +208,37 @@ public static class TotalsBlockComponent
                     });
 
                     // Rows are appended in call order: net amount, then VAT lines, then the total.
-                    AddConditionalRow("Nettobetrag", null, invoice.TotalNetAmount);
+                    AddRow("Nettobetrag", null, invoice.TotalNetAmount);
 
                     foreach (var vat in invoice.VatLines)
-                        AddConditionalRow("verrechnete " + totalsStyles.MwstStr, EuroFormat.Percent(vat.Rate), vat.Amount);
+                        AddRow("verrechnete " + totalsStyles.MwstStr, EuroFormat.Percent(vat.Rate), vat.Amount);
 
-                    string totalLabel = "Rechnungsbetrag";
                     // Empty first column of the total row. With label and span 2, the row comes to
                     // 4 cells.
                     table.Cell();
-                    table.Cell().Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd")
-                         .Text(totalLabel).StyleFromFunc(totalsStyles.TotalLabelStyle);
-                    table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd")
+                    table.Cell().Element(totalsStyles.CellStyleEnd)
+                         .Text("Rechnungsbetrag").StyleFromFunc(totalsStyles.TotalLabelStyle);
+                    table.Cell().ColumnSpan(2).Element(totalsStyles.CellStyleEnd)
                          .Text(FormatAmount(invoice.TotalAmount)).StyleFromFunc(totalsStyles.TotalLabelStyle)
                          .AlignRight();
 
-                    table.Cell().ColumnSpan(4).Element(totalsStyles.CellStyleEnd, "totalsStyles.CellStyleEnd");
+                    table.Cell().ColumnSpan(4).Element(totalsStyles.CellStyleEnd);
 
                     string FormatAmount(decimal value) => totalsStyles.AmountFormatFunc(value);
 
-                    // Despite the name, this always adds a row. It writes exactly 4 cells: filler,
-                    // label, rate, amount.
-                    void AddConditionalRow(string label, string? rate, decimal amount)
+                    // Writes exactly 4 cells: filler, label, rate, amount.
+                    void AddRow(string label, string? rate, decimal amount)
                     {
                         table.Cell();
-                        table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                        table.Cell().Element(totalsStyles.CellStyle)
                              .AlignRight()
                              .Text(label)
                              .StyleFromFunc(totalsStyles.LineLabelStyle);
-                        table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                        table.Cell().Element(totalsStyles.CellStyle)
                              .AlignRight()
                              .Text(rate ?? string.Empty)
                              .StyleFromFunc(totalsStyles.LineLabelStyle);
-                        table.Cell().Element(totalsStyles.CellStyle, "totalsStyles.CellStyle")
+                        table.Cell().Element(totalsStyles.CellStyle)
                              .AlignRight()
                              .Text(FormatAmount(amount));
                     }
