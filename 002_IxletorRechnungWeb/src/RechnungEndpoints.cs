@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.Data.SqlClient;
 using Ixletor.Rechnung.InvoiceModels;
 using Ixletor.Rechnung.Klient.Reporting;
+using Ixletor.Rechnung.Web.Auth;
 using Ixletor.Rechnung.Web.Reporting;
 
 namespace Ixletor.Rechnung.Web;
@@ -41,12 +42,12 @@ internal static class RechnungEndpoints {
   /// works against the database chosen at login.
   /// </summary>
   private static string Database(HttpContext context)
-    => context.User.FindFirst("db")?.Value
+    => context.User.FindFirst(TdClaimTypes.Db)?.Value
        ?? throw new InvalidOperationException(
          "Kein 'db'-Claim - RequireAuthorization haette das schon verhindern muessen.");
 
   private static string Template(HttpContext context)
-    => context.User.FindFirst("template")?.Value
+    => context.User.FindFirst(TdClaimTypes.Template)?.Value
        ?? throw new InvalidOperationException("Kein Template Claim");
 
   private static async Task<IResult> SinglePdf(int id, HttpContext context,
@@ -78,7 +79,7 @@ internal static class RechnungEndpoints {
     int hostId = 0;
     // The host id claim decides which invoices are resolved; a missing or non-numeric claim stops
     // the request before any database query.
-    if (!int.TryParse(context.User.FindFirst("host_id")?.Value, out hostId)) {
+    if (!int.TryParse(context.User.FindFirst(TdClaimTypes.HostId)?.Value, out hostId)) {
       logger.LogWarning("Vorschau-PDF abgebrochen: HostId-Claim fehlt oder ist ungueltig (Database {Database})",
         database);
       return Results.BadRequest("Nutzer nicht richtig angemeldet!");
@@ -127,7 +128,7 @@ internal static class RechnungEndpoints {
     long start = Stopwatch.GetTimestamp();
     string database = Database(context);
     int hostId = 0;
-    if (!int.TryParse(context.User.FindFirst("host_id")?.Value, out hostId)) {
+    if (!int.TryParse(context.User.FindFirst(TdClaimTypes.HostId)?.Value, out hostId)) {
       logger.LogWarning("Sammel-PDF abgebrochen: HostId-Claim fehlt oder ist ungueltig (Database {Database})",
         database);
       return Results.BadRequest("Nutzer nicht richtig angemeldet!");
@@ -170,7 +171,7 @@ internal static class RechnungEndpoints {
     long start = Stopwatch.GetTimestamp();
     string database = Database(context);
     int hostId = 0;
-    if (!int.TryParse(context.User.FindFirst("host_id")?.Value, out hostId)) {
+    if (!int.TryParse(context.User.FindFirst(TdClaimTypes.HostId)?.Value, out hostId)) {
       logger.LogWarning("Einzel-PDF-ZIP abgebrochen: HostId-Claim fehlt oder ist ungueltig (Database {Database})",
         database);
       return Results.BadRequest("Nutzer nicht richtig angemeldet!");
@@ -234,7 +235,7 @@ internal static class RechnungEndpoints {
     long start = Stopwatch.GetTimestamp();
     string database = Database(context);
     int hostId = 0;
-    if (!int.TryParse(context.User.FindFirst("host_id")?.Value, out hostId)) {
+    if (!int.TryParse(context.User.FindFirst(TdClaimTypes.HostId)?.Value, out hostId)) {
       logger.LogWarning("BH-Zip-Export abgebrochen: HostId-Claim fehlt oder ist ungueltig (Database {Database})",
         database);
       return Results.BadRequest("Nutzer nicht richtig angemeldet!");
@@ -293,8 +294,8 @@ internal static class RechnungEndpoints {
 
           // BH (Deckblatt)
           var deckblattEntry = archive.CreateEntry(prefix + "Deckblatt.pdf", CompressionLevel.Fastest);
-          await using (var csvTarget = deckblattEntry.Open()) {
-            await csvCreator.GenerateDeckblattPdf((int)model.InvoiceId, database, csvTarget, ct);
+          await using (var deckblattTarget = deckblattEntry.Open()) {
+            await csvCreator.GenerateDeckblattPdf((int)model.InvoiceId, database, deckblattTarget, ct);
           }
 
           // BH (Rechnung-PDF)
@@ -374,7 +375,7 @@ internal static class RechnungEndpoints {
       new { HostId = DevHostId, InvoiceId = 588 });
 
     var useCases = new[] {
-      (useCase: 201, template: "tdRechnungBH")
+      (useCase: (int)TdUseCases.Rechnung, template: "tdRechnungBH")
     };
     var useCase = useCases[0];
 

@@ -23,7 +23,7 @@ public class LoginMiddleware(RequestDelegate _)
                 var template = httpContext.Request.Query["template"].FirstOrDefault();
                 if (!string.IsNullOrEmpty(template))
                 {
-                    settings = [.. settings, new("template", template)];
+                    settings = [.. settings, new(TdClaimTypes.Template, template)];
                 }
 
                 var claimIdentity = new ClaimsIdentity(settings, "auth");
@@ -31,14 +31,14 @@ public class LoginMiddleware(RequestDelegate _)
 
                 var loginEvent = new LoginEventArgs()
                 {
-                    SessionId = claimsPrincipal.Claims.Where(x => x.Type == "session_id").FirstOrDefault()?.Value ?? string.Empty,
-                    UserId = int.TryParse(claimsPrincipal.Claims.Where(x => x.Type == "pfleger_id").FirstOrDefault()?.Value ?? string.Empty, out var id) ? id : 0
+                    SessionId = claimsPrincipal.Claims.Where(x => x.Type == TdClaimTypes.SessionId).FirstOrDefault()?.Value ?? string.Empty,
+                    UserId = int.TryParse(claimsPrincipal.Claims.Where(x => x.Type == TdClaimTypes.PflegerId).FirstOrDefault()?.Value ?? string.Empty, out var id) ? id : 0
                 };
                 await accountEventService.RaiseEventAsync(loginEvent);
 
                 await httpContext.SignInAsync(claimsPrincipal);
 
-                int uc = int.TryParse(claimsPrincipal.Claims.Where(x => x.Type == "use_case").FirstOrDefault()?.Value ?? string.Empty, out var useCase) ? useCase : 0;
+                int uc = int.TryParse(claimsPrincipal.Claims.Where(x => x.Type == TdClaimTypes.UseCase).FirstOrDefault()?.Value ?? string.Empty, out var useCase) ? useCase : 0;
                 TdUseCases tdUseCase = (TdUseCases)uc;
                 if (tdUseCase == TdUseCases.Rechnung)
                 {

@@ -211,7 +211,7 @@ public sealed partial class InvoiceAssembler
         // One VAT line is produced per net-rate group, taking the rate and VAT amount from that
         // group.
         return InvoiceAmountCalculator.VatAmountsByNetRateGroup(effectivePosten)
-            .Select(g => new VatLine(g.Item1, g.Item3))
+            .Select(g => new VatLine(g.VatRate, g.Amount))
             .ToList();
     }
 
