@@ -46,8 +46,8 @@ public class BhCsvTests(WebApp app) : IClassFixture<WebApp>
     public void Tarif_codes_follow_range_kind_and_rate()
     {
         Assert.Equal(("BPG 4-5 DZ / V1", "Verpflegskosten"), BhCsvCreator.GetTarifBezeichnung("Tarif 2 DZ", 10));
-        Assert.Equal("BPG 1-3 A / PH4", BhCsvCreator.GetTarifBezeichnung("Tarif 1 Abw. DZ", 4).TararBezeichnung);
-        Assert.Equal("BPG Schwerpunkt", BhCsvCreator.GetTarifBezeichnung("Tarif 4", 20).TararBezeichnung);
+        Assert.Equal("BPG 1-3 A / PH4", BhCsvCreator.GetTarifBezeichnung("Tarif 1 Abw. DZ", 4).TarifBezeichnung);
+        Assert.Equal("BPG Schwerpunkt", BhCsvCreator.GetTarifBezeichnung("Tarif 4", 20).TarifBezeichnung);
         Assert.All(new[] { "Tarif 5", "Pauschale Tarif 1" }, text => Assert.Throws<FormatException>(() => BhCsvCreator.GetTarifBezeichnung(text, 10)));
     }
 

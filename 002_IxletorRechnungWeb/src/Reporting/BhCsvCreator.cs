@@ -90,7 +90,7 @@ public class BhCsvCreator(IConnectionStringProvider connectionStringProvider, II
         // empty one both stop the export here.
         if (string.IsNullOrEmpty(einrichtungId))
         {
-            throw new FormatException($"Keine Einrichtung BH Leistung ID gefunden!");
+            throw new FormatException("Keine Einrichtung BH Leistung ID gefunden!");
         }
 
         var data = new BhCsvModel();
@@ -322,7 +322,7 @@ public class BhCsvCreator(IConnectionStringProvider connectionStringProvider, II
 
     private static readonly Regex TarifNummer = new(@"^Tarif (?<n>\d+)");
 
-    internal static (string TararBezeichnung, string TarifName) GetTarifBezeichnung(string beschreibung, decimal mwst)
+    internal static (string TarifBezeichnung, string TarifName) GetTarifBezeichnung(string beschreibung, decimal mwst)
     {
         Match match = TarifNummer.Match(beschreibung);
         // Only "Tarif 1" to "Tarif 4" at the very start of the description map to a range. Any

@@ -33,7 +33,7 @@ public static class InvoiceAmountCalculator
     public static decimal SumNetAmounts(IEnumerable<LineItem> items) =>
         items.Sum(i => RoundAmount(i.Quantity * i.UnitPrice));
 
-    // Schritt A: abzurunden erfolgt hier, pro Zeile.
+    // Abzurunden erfolgt hier, pro Zeile.
     public static decimal NetAmount(Rechnungsposten posten) => posten.Anz * posten.NettoBetrag;
     /// <summary>
     /// Each line is rounded before summing, so 3 lines of 0.333 sum to 0.99, not 1.00.
@@ -49,7 +49,7 @@ public static class InvoiceAmountCalculator
         posten.Where(x => LineItemMarking.IsMarkedStr(x.Bezeichnung)).Sum(p => RoundAmount(NetAmount(p)));
 
     /// <summary>
-    /// Schritt C: MwSt wird NACH der Rundung der Netto-Summe je MwSt-Satz berechnet,
+    /// MwSt wird NACH der Rundung der Netto-Summe je MwSt-Satz berechnet,
     /// Gruppierung erfolgt auf dem bereits gerundeten Netto je Zeile. Posten mit 0% MwSt
     /// werden nicht beruecksichtigt.
     /// </summary>
@@ -67,7 +67,7 @@ public static class InvoiceAmountCalculator
             .ToList();
 
     /// <summary>
-    /// Schritt B: Rueckrechnung des pauschalen 4% Ausgleichs.
+    /// Rueckrechnung des pauschalen 4% Ausgleichs.
     /// Formel: Netto / 1.04 → neuer Netto, MWSt-Satz = 4%.
     /// So bleibt der bekannte Brutto-Betrag gewahrt.
     /// </summary>

@@ -12,9 +12,9 @@ public static class VNumberFormater
 
         // Splits into 4-2-2-2 groups, e.g. "1234010190" gives "1234-01.01.90"; short input yields
         // empty trailing groups.
-        return $"{br(1, 4)}-{br(5, 2)}.{br(7, 2)}.{br(9, 2)}";
+        return $"{Group(1, 4)}-{Group(5, 2)}.{Group(7, 2)}.{Group(9, 2)}";
 
-        string br(int start, int len)
+        string Group(int start, int len)
         {
             // Positions are 1-based, and each group is clipped to the characters that remain.
             return start <= vnr.Length ? vnr.Substring(start - 1, Math.Min(len, vnr.Length - start + 1)) : "";
