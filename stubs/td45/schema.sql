@@ -1,5 +1,5 @@
 -- Stand-in for the SQL Server database "td45" on PostgreSQL 15 (loaded by stubs/td45/start).
--- Only what the web app (002_IxletorRechnungWeb) reads and writes: tables in schema dbo, the
+-- Only what the web app (src/Ixletor.Rechnung.Web) reads and writes: tables in schema dbo, the
 -- dbo functions and "stored procedures" it calls, and the few T-SQL built-ins its SQL uses that
 -- PostgreSQL lacks (ISNULL, LEN, + on strings, the collation name). Names are unquoted, so
 -- PostgreSQL folds them to lower case and the app's mixed-case T-SQL names find them.
